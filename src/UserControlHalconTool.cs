@@ -135,9 +135,9 @@ namespace ToolDll
 
         public void closeCamera()
         {
-            if (HalconTools.ObjectValided(ho_Image_Main))
+            if (ObjectValided(ho_Image_Main))
                 ho_Image_Main.Dispose();
-            if (HalconTools.ObjectValided(ho_Image_ShowObj))
+            if (ObjectValided(ho_Image_ShowObj))
                 ho_Image_ShowObj.Dispose();
             // The grabber is destroyed only when it was created. The handle is not reset to zero
             // here.
