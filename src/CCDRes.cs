@@ -234,14 +234,11 @@ namespace ToolDll
             PixelToWorld(new double[] { listLablePos[0], listLablePos[1] }, out LablePos);
 
             double[] moduleCentre = new double[2];
-            // Index order is swapped here, [1] then [0], which is unlike the label and module
-            // points.
-            PixelToWorld(new double[] { rotateCenter[1], rotateCenter[0] }, out moduleCentre);  //某参考点坐标
+            PixelToWorld(new double[] { rotateCenter[0], rotateCenter[1] }, out moduleCentre);  //某参考点坐标
             double[] RotateResult = new double[2];
 
-            // GetRoratedCoordinator expects degrees, while Angle is in radians. The value passed
-            // is -Angle * 180, with no division by π.
-            GetRoratedCoordinator(LablePos[0], LablePos[1], -Angle * 180, moduleCentre[0], moduleCentre[1], ref RotateResult[0], ref RotateResult[1]);
+            // GetRoratedCoordinator expects degrees, while Angle is in radians.
+            GetRoratedCoordinator(LablePos[0], LablePos[1], -Angle * 180 / Math.PI, moduleCentre[0], moduleCentre[1], ref RotateResult[0], ref RotateResult[1]);
 
             double[] ModulePos = new double[2];
             ccdB.PixelToWorld(new double[] { listModule[0], listModule[1] }, out ModulePos);                //当前点的offset moduleXY

@@ -56,10 +56,9 @@ namespace ToolDll
                     for (int u = 0; u < data.Width * 3; u += 3)
                     {
                         // Bytes are in B, G, R order, so u + 2 is red and u is blue. The weights
-                        // add up to 0.991, so white (255, 255, 255) gives 252.7, which is cast
-                        // down to 252.
+                        // add up to 1, so white (255, 255, 255) stays 255.
                         vgray = buffer[v * data.Stride + u + 2] * 0.299 +
-                        buffer[v * data.Stride + u + 1] * 0.578 + buffer[v * data.Stride + u] * 0.114;
+                        buffer[v * data.Stride + u + 1] * 0.587 + buffer[v * data.Stride + u] * 0.114;
                         // The cast to byte truncates rather than rounds, and the index uses the
                         // destination stride because 8-bit rows are padded separately from 24-bit
                         // rows.
@@ -133,7 +132,7 @@ namespace ToolDll
                     for (int u = 0; u < data.Width * 3; u += 3)
                     {
                         vgray = buffer[v * data.Stride + u + 2] * 0.299 +
-                            buffer[v * data.Stride + u + 1] * 0.578 + buffer[v * data.Stride + u] * 0.114;
+                            buffer[v * data.Stride + u + 1] * 0.587 + buffer[v * data.Stride + u] * 0.114;
                         bitBuffer[v * dstData.Stride + u / 3] = (byte)vgray;
                     }
                 }
