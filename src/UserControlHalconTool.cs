@@ -189,6 +189,7 @@ namespace ToolDll
                 //获得采集统计信息0
                 MvApi.CameraGrabber_GetStat(m_Grabber, out Stat);
                 string info = string.Format("宽*高:{0}*{1},Disp:{2}|Cap:{3}|", Stat.Width, Stat.Height, Stat.DispFps, Stat.CapFps);
+                lable.Text = info;
                 return true;
             }
             return false;
