@@ -55,10 +55,10 @@ static struct line parse(const char *s, size_t n)
     return l;
 }
 
-/* 在 data 中找 section 节的 key 行: 找到返回 1, 行的起止在 *ks, *ke, 值在 *lv;
+/* 在 data 中找 section 节的 key 行: 找到返回 1, 该行在 *lv;
  * 否则 *sec 表示节是否存在, *ins 为节内最后一个非空行之后的位置 */
 static int find(const char *data, size_t len, const char *section, const char *key,
-                size_t *ks, size_t *ke, struct line *lv, int *sec, size_t *ins)
+                struct line *lv, int *sec, size_t *ins)
 {
     int in = 0;
     *sec = 0;
@@ -72,7 +72,7 @@ static int find(const char *data, size_t len, const char *section, const char *k
             in = same(l.name, l.name_n, section);
             if (in) { *sec = 1; *ins = next; }
         } else if (in && l.kind == 2 && same(l.name, l.name_n, key)) {
-            *ks = pos; *ke = ce; *lv = l;
+            *lv = l;
             return 1;
         } else if (in && l.kind == 2) {
             *ins = next;
@@ -84,18 +84,19 @@ static int find(const char *data, size_t len, const char *section, const char *k
 
 int WritePrivateProfileString(const char *section, const char *key, const char *val, const char *path)
 {
-    size_t len = 0, ks = 0, ke = 0, ins = 0;
+    size_t len = 0, ins = 0;
     struct line l;
     int sec;
     char *data = read_file(path, &len);
     if (!data) { data = calloc(1, 1); len = 0; }
-    int hit = find(data, len, section, key, &ks, &ke, &l, &sec, &ins);
+    int hit = find(data, len, section, key, &l, &sec, &ins);
     FILE *f = fopen(path, "wb");
     if (!f) { free(data); return 0; }
     if (hit) {
-        fwrite(data, 1, ks, f);
-        fprintf(f, "%s=%s", key, val);
-        fwrite(data + ke, 1, len - ke, f);
+        size_t vs = (size_t)(l.value - data);
+        fwrite(data, 1, vs, f);
+        fputs(val, f);
+        fwrite(data + vs + l.value_n, 1, len - vs - l.value_n, f);
     } else if (sec) {
         fwrite(data, 1, ins, f);
         if (ins > 0 && data[ins - 1] != '\n') fputs("\r\n", f);
@@ -112,12 +113,12 @@ int WritePrivateProfileString(const char *section, const char *key, const char *
 
 int GetPrivateProfileString(const char *section, const char *key, const char *def, char *buf, int size, const char *path)
 {
-    size_t len = 0, ks, ke, ins, n = def ? strlen(def) : 0;
+    size_t len = 0, ins, n = def ? strlen(def) : 0;
     const char *value = def ? def : "";
     struct line l;
     int sec;
     char *data = read_file(path, &len);
-    if (data && find(data, len, section, key, &ks, &ke, &l, &sec, &ins)) {
+    if (data && find(data, len, section, key, &l, &sec, &ins)) {
         value = l.value;
         n = l.value_n;
     }
