@@ -62,8 +62,9 @@ namespace ToolDll.Tests
             var pixels = new byte[320 * 240];
             for (int i = 0; i < pixels.Length; i++) pixels[i] = (byte)Pixel(i / 320, i % 320);
             GCHandle pin = GCHandle.Alloc(pixels, GCHandleType.Pinned);
-            HOperatorSet.GenImage1(out tool.ho_Image_Main, "byte", 320, 240, pin.AddrOfPinnedObject());
+            HOperatorSet.GenImage1(out HObject image, "byte", 320, 240, pin.AddrOfPinnedObject());
             pin.Free();
+            tool.ho_Image_Main = image;
             tool.showImage(tool.ho_Image_Main);
             tool.isEnable = true;
             tool.GetImageSize();
