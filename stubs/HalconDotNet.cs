@@ -102,11 +102,8 @@ namespace HalconDotNet
         public virtual void Free() { }
     }
 
-    /// <summary>XLD 十字 (GenCrossContourXld), 只记下参数。</summary>
-    internal sealed class HCrossXld : HIconic
-    {
-        public double Row, Column, Size, Angle;
-    }
+    /// <summary>XLD 十字 (GenCrossContourXld); 窗口不画它, 不必记下几何参数。</summary>
+    internal sealed class HCrossXld : HIconic { }
 
     /// <summary>byte 图像: 每个通道一块 Width*Height 的非托管内存, 行与行之间没有填充。</summary>
     internal sealed class HImageData : HIconic
@@ -248,18 +245,14 @@ namespace HalconDotNet
         }
     }
 
+    /// <summary>只有 "flush_graphic" 有作用: 为 "false" 时窗口不重画; 其他系统参数 (图像尺寸上限等) 不限制替身。</summary>
     public static class HSystem
     {
-        internal static readonly Dictionary<string, string> settings = new Dictionary<string, string>();
+        internal static volatile bool FlushGraphic = true;
 
         public static void SetSystem(string parameter, string value)
         {
-            lock (settings) settings[parameter] = value;
-        }
-
-        internal static bool FlushGraphic
-        {
-            get { lock (settings) return !settings.TryGetValue("flush_graphic", out string v) || v != "false"; }
+            if (parameter == "flush_graphic") FlushGraphic = value != "false";
         }
     }
 
@@ -391,7 +384,7 @@ namespace HalconDotNet
 
         public static void GenCrossContourXld(out HObject cross, HTuple row, HTuple column, HTuple size, HTuple angle)
         {
-            cross = new HObject(new HCrossXld { Row = row.D, Column = column.D, Size = size.D, Angle = angle.D });
+            cross = new HObject(new HCrossXld());
         }
 
         private static double[] Numbers(HTuple t)
@@ -529,14 +522,15 @@ namespace HalconDotNet
             Window(windowHandle).Clear();
         }
 
+        // 替身窗口不画区域, 绘制方式与颜色不起作用
         public static void SetDraw(HTuple windowHandle, HTuple mode)
         {
-            Window(windowHandle).Draw = mode;
+            Window(windowHandle);
         }
 
         public static void SetColor(HTuple windowHandle, HTuple color)
         {
-            Window(windowHandle).Color = color;
+            Window(windowHandle);
         }
 
         public static void GetMposition(HTuple windowHandle, out HTuple row, out HTuple column, out HTuple button)
