@@ -98,12 +98,6 @@ namespace ToolDll.Tests
             Assert.True(Help.PumpUntil(() => tool.is_oncePlay_OK, 10));
         }
 
-        private static string Gray(HObject img, int row, int col)
-        {
-            HOperatorSet.GetGrayval(img, row, col, out HTuple g);
-            return g.ToString();
-        }
-
         [Fact]
         public void MonoCameraDeliversMirroredFramesAndAnswersEveryCall()
         {
@@ -111,7 +105,7 @@ namespace ToolDll.Tests
             Frame();
             HOperatorSet.GetImageSize(tool.ho_Image_Main, out HTuple w, out HTuple h);
             Assert.Equal("640*480", w + "*" + h);
-            Assert.Equal(((479 - 10 + 5) % 256).ToString(), Gray(tool.ho_Image_Main, 10, 5));   // 上下镜像
+            Assert.Equal(((479 - 10 + 5) % 256).ToString(), Help.Gray(tool.ho_Image_Main, 10, 5));   // 上下镜像
 
             Assert.True(tool.showMessage());
             Assert.Matches(@"^宽\*高:640\*480,Disp:[0-9.]+\|Cap:[0-9.]+\|$", tool.lable.Text);
@@ -139,7 +133,7 @@ namespace ToolDll.Tests
             tool.openCamera(new tSdkCameraDevInfo { acProductName = "MV-SUA133GC", acFriendlyName = "彩色" });
             Frame();
             int r = 479 - 10;   // 镜像前的行
-            Assert.Equal("[" + 5 % 256 + ", " + r % 256 + ", " + (r + 5) % 256 + "]", Gray(tool.ho_Image_Main, 10, 5));
+            Assert.Equal("[" + 5 % 256 + ", " + r % 256 + ", " + (r + 5) % 256 + "]", Help.Gray(tool.ho_Image_Main, 10, 5));
         }
 
         [Fact]

@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
+using HalconDotNet;
 using Xunit;
 
 // 窗体和共享的静态状态 (Tool 的进程、日志锁) 不宜并行
@@ -50,6 +51,13 @@ namespace ToolDll.Tests
         public static string Stub(string name)
         {
             return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "stubs", name);
+        }
+
+        /// <summary>一个像素各通道的灰度, 如 "195" 或 "[10, 200, 30]"。</summary>
+        public static string Gray(HObject img, int row, int col)
+        {
+            HOperatorSet.GetGrayval(img, row, col, out HTuple g);
+            return g.ToString();
         }
 
         public static void Stop(Process p)

@@ -39,12 +39,6 @@ namespace ToolDll.Tests
             return v;
         }
 
-        private static string Gray(HObject img, int row, int col)
-        {
-            HOperatorSet.GetGrayval(img, row, col, out HTuple g);
-            return g.ToString();
-        }
-
         [Fact]
         public void Bitmap24ToBitmap8GivesGreyIndexedPixelsFromAFileAndInPlace()
         {
@@ -74,8 +68,8 @@ namespace ToolDll.Tests
         public void BitmapsAndHImagesConvertBothWaysKeepingThePixels()
         {
             HImage colour = btmImageTool.BitmapToHImage_24(Colour());
-            Assert.Equal("[10, 200, 30]", Gray(colour, 1, 2));
-            Assert.Equal("[80, 120, 7]", Gray(colour, 2, 4));
+            Assert.Equal("[10, 200, 30]", Help.Gray(colour, 1, 2));
+            Assert.Equal("[80, 120, 7]", Help.Gray(colour, 2, 4));
 
             var bmp8 = new Bitmap(8, 2, PixelFormat.Format8bppIndexed);
             BitmapData d = bmp8.LockBits(new Rectangle(0, 0, 8, 2), ImageLockMode.WriteOnly, bmp8.PixelFormat);
@@ -84,7 +78,7 @@ namespace ToolDll.Tests
             Marshal.Copy(raw, 0, d.Scan0, 16);
             bmp8.UnlockBits(d);
             HImage grey = btmImageTool.BitmapToHImage_8(bmp8);
-            Assert.Equal("195", Gray(grey, 1, 5));
+            Assert.Equal("195", Help.Gray(grey, 1, 5));
 
             byte[,] back = Bytes8(tool.HObjectToBitmap(grey, true));
             Assert.Equal(13 * 15, back[1, 5]);
@@ -94,9 +88,9 @@ namespace ToolDll.Tests
             Assert.Equal(77, fromColour[0, 1]);
             Assert.InRange(fromColour[1, 2], 123, 124);
 
-            Assert.Equal("195", Gray(tool.HObjectToHImage8(grey), 1, 5));
+            Assert.Equal("195", Help.Gray(tool.HObjectToHImage8(grey), 1, 5));
             HImage rebuilt = tool.HObjectToHImage24(colour);
-            Assert.Equal("[10, 200, 30]", Gray(rebuilt, 1, 2));
+            Assert.Equal("[10, 200, 30]", Help.Gray(rebuilt, 1, 2));
             HOperatorSet.GetImageSize(rebuilt, out HTuple w, out HTuple h);
             Assert.Equal(5, (int)w);
             Assert.Equal(3, (int)h);
