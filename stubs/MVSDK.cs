@@ -179,15 +179,10 @@ namespace MVSDK
             return CameraSdkStatus.CAMERA_STATUS_SUCCESS;
         }
 
+        /// <summary>相机句柄与采集器句柄是同一个数。</summary>
         private static CameraSdkStatus With(int hCamera, Action<StandInCamera> action)
         {
-            StandInCamera cam = null;
-            lock (grabbers)
-                foreach (var c in grabbers.Values)
-                    if (c.Handle == hCamera) cam = c;
-            if (cam == null) return CameraSdkStatus.CAMERA_STATUS_FAILED;
-            action(cam);
-            return CameraSdkStatus.CAMERA_STATUS_SUCCESS;
+            return With(new IntPtr(hCamera), action);
         }
 
         public static CameraSdkStatus CameraGrabber_Create(out IntPtr Grabber, ref tSdkCameraDevInfo pDevInfo)
