@@ -135,14 +135,14 @@ namespace ToolDll
 
         public void closeCamera()
         {
-            if (ObjectValided(ho_Image_Main))
-                ho_Image_Main.Dispose();
-            if (ObjectValided(ho_Image_ShowObj))
-                ho_Image_ShowObj.Dispose();
             // The grabber is destroyed only when it was created. The handle is not reset to zero
             // here.
             if (m_Grabber != System.IntPtr.Zero)
                 MvApi.CameraGrabber_Destroy(m_Grabber);
+            if (ObjectValided(ho_Image_Main))
+                ho_Image_Main.Dispose();
+            if (ObjectValided(ho_Image_ShowObj))
+                ho_Image_ShowObj.Dispose();
         }
 
         /// <summary>
