@@ -721,6 +721,8 @@ namespace ToolDll
             //读取服务器端
             try
             {
+                // 读取超时: 对端连着却不回答时, Receive 到时抛出异常, 返回 false
+                TcpSocket.ReceiveTimeout = iTcpTimes * 1000;
                 while (true)
                 {
                     TimeSpan dTimeSpan = DateTime.Now - dTime;

@@ -111,12 +111,15 @@ namespace ToolDll.Tests
                 string reply = null;
                 Assert.True(Tool.TCP_Client_Receive(ref socket, 3, ref reply));
                 Assert.Equal("X=1.5", reply);
+
+                // 对端连着却不回答: 等到超时为 false
+                var watch = Stopwatch.StartNew();
+                string none = null;
+                var wait = Task.Run(() => Tool.TCP_Client_Receive(ref socket, 1, ref none));
+                Assert.True(wait.Wait(5000));
+                Assert.False(wait.Result);
+                Assert.True(watch.ElapsedMilliseconds >= 1000);
             }
-            // 对端关闭且没有回答: 等到超时为 false
-            var watch = Stopwatch.StartNew();
-            string none = null;
-            Assert.False(Tool.TCP_Client_Receive(ref socket, 1, ref none));
-            Assert.True(watch.ElapsedMilliseconds >= 1000);
             listener.Stop();
 
             Socket closed = null;
