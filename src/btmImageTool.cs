@@ -19,11 +19,12 @@ namespace ToolDll
         {
             // On any failure the out bitmap is the file reloaded unchanged and the result is
             // false, so callers must check the return value before treating the bitmap as grey.
+            System.Drawing.Bitmap bitmapOriginal = null;
             try
             {
                 // LockBits below uses the file's own pixel format, but the loop reads three bytes
                 // per pixel, so the file is assumed to be 24-bit with blue, green, red byte order.
-                System.Drawing.Bitmap bitmapOriginal = (Bitmap)Bitmap.FromFile(pathload);
+                bitmapOriginal = (Bitmap)Bitmap.FromFile(pathload);
                 Rectangle rect = new Rectangle(0, 0, bitmapOriginal.Width, bitmapOriginal.Height);
                 System.Drawing.Imaging.BitmapData data
                     = bitmapOriginal.LockBits(rect,
@@ -69,6 +70,7 @@ namespace ToolDll
                 Marshal.Copy(bitBuffer, 0, dstPtr, dstBufferLenth);
 
                 bitmapOriginal.UnlockBits(data);
+                bitmapOriginal.Dispose();   //载入的原图用完即释放
                 System.Drawing.Imaging.ColorPalette cp;
                 // A ColorPalette cannot be constructed directly, so a 1x1 indexed bitmap is used
                 // to obtain a 256-entry palette.
@@ -88,6 +90,7 @@ namespace ToolDll
             }
             catch (Exception e)
             {
+                if (bitmapOriginal != null) bitmapOriginal.Dispose();
                 bit = (Bitmap)Bitmap.FromFile(pathload);
                 return false;
             }
@@ -95,18 +98,17 @@ namespace ToolDll
 
         /// <summary>
         /// In-place variant. On success bit refers to a new 8-bit bitmap, and the caller keeps the
-        /// only reference to the input bitmap. On failure bit may already point to the new, partly
-        /// filled bitmap.
+        /// only reference to the input bitmap. On failure bit is the input bitmap again, unlocked.
         /// </summary>
         public bool Bitmap24ToBitmap8(ref Bitmap bit)
         {
+            Bitmap bitmapOriginal = bit;
+            System.Drawing.Imaging.BitmapData data = null;
             try
             {
 
-                Bitmap bitmapOriginal = bit;
                 Rectangle rect = new Rectangle(0, 0, bitmapOriginal.Width, bitmapOriginal.Height);
-                System.Drawing.Imaging.BitmapData data
-                    = bitmapOriginal.LockBits(rect,
+                data = bitmapOriginal.LockBits(rect,
                         System.Drawing.Imaging.ImageLockMode.ReadWrite, bitmapOriginal.PixelFormat);
                 IntPtr pixelPtr = data.Scan0;
                 int bufferLenth = data.Stride * data.Height;
@@ -114,8 +116,7 @@ namespace ToolDll
                 Marshal.Copy(pixelPtr, buffer, 0, bufferLenth);
 
                 Rectangle rect8 = new Rectangle(0, 0, bitmapOriginal.Width, bitmapOriginal.Height);
-                // Reassigning the ref parameter here means any later exception leaves the caller
-                // holding the new bitmap instead of the original.
+                // The ref parameter is reassigned here; the catch gives the caller the original back.
                 bit = new System.Drawing.Bitmap(bitmapOriginal.Width, bitmapOriginal.Height,
                     System.Drawing.Imaging.PixelFormat.Format8bppIndexed);
                 System.Drawing.Imaging.BitmapData dstData
@@ -154,6 +155,9 @@ namespace ToolDll
             }
             catch (Exception e)
             {
+                //出错时解锁原图, 调用者拿回原图
+                if (data != null) bitmapOriginal.UnlockBits(data);
+                bit = bitmapOriginal;
                 return false;
             }
         }
@@ -182,6 +186,7 @@ namespace ToolDll
             // before UnlockBits.
             hImage.GenImageInterleaved(intPtr2, "bgr", bImage.Width, bImage.Height, -1, "byte", 0, 0, 0, 0, -1, 0);
             Iamge_24.UnlockBits(bitmapData);
+            Iamge_24.Dispose();
             return hImage;
         }
 
@@ -199,10 +204,15 @@ namespace ToolDll
             bitmapData = bImage.LockBits(rect,   //8位图像转hobject
                   System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format8bppIndexed);
             intPtr1 = bitmapData.Scan0;
-            intPtr2 = intPtr1;
-            // GenImage1 takes width as the row length, so rows are assumed to have no stride
-            // padding. This holds when the width is a multiple of 4.
+            // GenImage1 takes width as the row length, so the rows are first copied without the
+            // stride padding that a width not a multiple of 4 has.
+            byte[] aoImage = new byte[bImage.Width * bImage.Height];
+            for (int i = 0; i < bImage.Height; i++)
+                Marshal.Copy(intPtr1 + i * bitmapData.Stride, aoImage, i * bImage.Width, bImage.Width);
+            GCHandle hPin = GCHandle.Alloc(aoImage, GCHandleType.Pinned);
+            intPtr2 = hPin.AddrOfPinnedObject();
             hImage.GenImage1("byte", bImage.Width, bImage.Height, intPtr2);
+            hPin.Free();
             bImage.UnlockBits(bitmapData);
             return hImage;
         }
@@ -230,7 +240,7 @@ namespace ToolDll
 
             Bitmap bitmap = new Bitmap(b, c, System.Drawing.Imaging.PixelFormat.Format8bppIndexed);
             Rectangle rect = new Rectangle(0, 0, bitmap.Width, bitmap.Height);
-            System.Drawing.Imaging.BitmapData bmpData = bitmap.LockBits(rect, System.Drawing.Imaging.ImageLockMode.ReadOnly,
+            System.Drawing.Imaging.BitmapData bmpData = bitmap.LockBits(rect, System.Drawing.Imaging.ImageLockMode.WriteOnly,
                 bitmap.PixelFormat);
             int PixelSize = Image.GetPixelFormatSize(bmpData.PixelFormat) / 8;
 
@@ -239,20 +249,17 @@ namespace ToolDll
             byte[] aoOutputImage = new byte[bitmap.Width * bitmap.Height];
             Marshal.Copy(intPtr, aoOutputImage, 0, aoOutputImage.Length);
 
-            fixed (byte* pby = aoOutputImage)
+            // 按行拷入位图自己的内存, 每行按 Stride 对齐
+            for (int i = 0; i < bitmap.Height; i++)
+                Marshal.Copy(aoOutputImage, i * bitmap.Width, bmpData.Scan0 + i * bmpData.Stride, bitmap.Width);
+            bitmap.UnlockBits(bmpData);
+            bitmap3 = bitmap;
+            palette = bitmap3.Palette;
+            for (Int32 i = 0; i <= 255; i++)
             {
-                // bitmap3 wraps the managed array directly, with stride equal to width. The array
-                // is pinned only inside this fixed block, yet the bitmap keeps the pointer after
-                // the block ends.
-                bitmap3 = new Bitmap(bitmap.Width, bitmap.Height,
-                    bitmap.Width, System.Drawing.Imaging.PixelFormat.Format8bppIndexed, (IntPtr)pby);
-                palette = bitmap3.Palette;
-                for (Int32 i = 0; i <= 255; i++)
-                {
-                    palette.Entries[i] = Color.FromArgb(255, i, i, i);
-                }
-                bitmap3.Palette = palette;
+                palette.Entries[i] = Color.FromArgb(255, i, i, i);
             }
+            bitmap3.Palette = palette;
             return bitmap3;
 
         }

@@ -62,6 +62,11 @@ namespace ToolDll.Tests
             grey.Save(file8, ImageFormat.Bmp);
             Assert.False(tool.Bitmap24ToBitmap8(file8, out Bitmap again));
             Assert.Equal(grey.Size, again.Size);
+            // 原地转换不是 24 位的图: 失败, 调用者拿回未锁定的原图
+            Bitmap input = grey;
+            Assert.False(tool.Bitmap24ToBitmap8(ref grey));
+            Assert.Same(input, grey);
+            Assert.Equal(255, Bytes8(grey)[0, 0]);
         }
 
         [Fact]
@@ -71,24 +76,22 @@ namespace ToolDll.Tests
             Assert.Equal("[10, 200, 30]", Help.Gray(colour, 1, 2));
             Assert.Equal("[80, 120, 7]", Help.Gray(colour, 2, 4));
 
-            var bmp8 = new Bitmap(8, 2, PixelFormat.Format8bppIndexed);
-            BitmapData d = bmp8.LockBits(new Rectangle(0, 0, 8, 2), ImageLockMode.WriteOnly, bmp8.PixelFormat);
-            var raw = new byte[16];
-            for (int i = 0; i < 16; i++) raw[i] = (byte)(i * 15);
-            Marshal.Copy(raw, 0, d.Scan0, 16);
+            // 宽 5: 位图每行有 3 字节填充
+            var bmp8 = new Bitmap(5, 2, PixelFormat.Format8bppIndexed);
+            BitmapData d = bmp8.LockBits(new Rectangle(0, 0, 5, 2), ImageLockMode.WriteOnly, bmp8.PixelFormat);
+            for (int i = 0; i < 10; i++) Marshal.WriteByte(d.Scan0, i / 5 * d.Stride + i % 5, (byte)(i * 15));
             bmp8.UnlockBits(d);
             HImage grey = btmImageTool.BitmapToHImage_8(bmp8);
-            Assert.Equal("195", Help.Gray(grey, 1, 5));
+            Assert.Equal("120", Help.Gray(grey, 1, 3));
 
             byte[,] back = Bytes8(tool.HObjectToBitmap(grey, true));
-            Assert.Equal(13 * 15, back[1, 5]);
-            // HObjectToBitmap 的行不留填充, 宽须为 4 的倍数
-            byte[,] fromColour = Bytes8(tool.HObjectToBitmap(btmImageTool.BitmapToHImage_24(Colour(8)), false));
+            Assert.Equal(8 * 15, back[1, 3]);
+            byte[,] fromColour = Bytes8(tool.HObjectToBitmap(btmImageTool.BitmapToHImage_24(Colour()), false));
             Assert.Equal(255, fromColour[0, 0]);
             Assert.Equal(77, fromColour[0, 1]);
             Assert.InRange(fromColour[1, 2], 123, 124);
 
-            Assert.Equal("195", Help.Gray(tool.HObjectToHImage8(grey), 1, 5));
+            Assert.Equal("120", Help.Gray(tool.HObjectToHImage8(grey), 1, 3));
             HImage rebuilt = tool.HObjectToHImage24(colour);
             Assert.Equal("[10, 200, 30]", Help.Gray(rebuilt, 1, 2));
             HOperatorSet.GetImageSize(rebuilt, out HTuple w, out HTuple h);
