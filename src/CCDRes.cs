@@ -184,9 +184,9 @@ namespace ToolDll
         public bool CalOffsetXYR(double[] listModule, double[]listLablePos,double[] rotateCenter,double XuanZhuanBuChang,CCDRes ccdB, out double[] _fOutputData)
         {
             // XuanZhuanBuChang is given in degrees and added to the module angle in radians. For
-            // example, 1 degree becomes 0.01745 rad.
-            listModule[2] += XuanZhuanBuChang * 1D / 180 * Math.PI;
-            double Angle = listLablePos[2] - listModule[2];
+            // example, 1 degree becomes 0.01745 rad. The caller's array is left unchanged.
+            double moduleAngle = listModule[2] + XuanZhuanBuChang * 1D / 180 * Math.PI;
+            double Angle = listLablePos[2] - moduleAngle;
 
             HTuple HomMat2DRotate;
             //旋转
@@ -201,10 +201,10 @@ namespace ToolDll
             double[] RotateResult = new double[2];
             // The rotated label is converted with this camera's matrix, while the module position
             // uses ccdB's matrix, so both end up in the same robot frame.
-            PixelToWorld(new double[] { Result_Row.D, Result_Col.D }, out RotateResult);
+            bool Flag = PixelToWorld(new double[] { Result_Row.D, Result_Col.D }, out RotateResult);
 
             double[] ModulePos = new double[2];
-            ccdB.PixelToWorld(new double[] { listModule[0], listModule[1] }, out ModulePos);                                         //36工位到target的offset moduleXY
+            Flag &= ccdB.PixelToWorld(new double[] { listModule[0], listModule[1] }, out ModulePos);                                         //36工位到target的offset moduleXY
 
             double OffsetX = ModulePos[0] - RotateResult[0];        //eModutleXY = eModutleXY-L          
             double OffsetY = ModulePos[1] - RotateResult[1];
@@ -220,7 +220,6 @@ namespace ToolDll
                 Angle1 += 360;
             }
 
-            bool Flag = true;
             _fOutputData = new double[3] { OffsetX, OffsetY, Angle1 };
             return Flag;
         }
@@ -231,24 +230,23 @@ namespace ToolDll
             double Angle = listLablePos[2] - listModule[2];//模块到标靶的角度差
 
             double[] LablePos = new double[2];
-            PixelToWorld(new double[] { listLablePos[0], listLablePos[1] }, out LablePos);
+            bool Flag = PixelToWorld(new double[] { listLablePos[0], listLablePos[1] }, out LablePos);
 
             double[] moduleCentre = new double[2];
-            PixelToWorld(new double[] { rotateCenter[0], rotateCenter[1] }, out moduleCentre);  //某参考点坐标
+            Flag &= PixelToWorld(new double[] { rotateCenter[0], rotateCenter[1] }, out moduleCentre);  //某参考点坐标
             double[] RotateResult = new double[2];
 
             // GetRoratedCoordinator expects degrees, while Angle is in radians.
             GetRoratedCoordinator(LablePos[0], LablePos[1], -Angle * 180 / Math.PI, moduleCentre[0], moduleCentre[1], ref RotateResult[0], ref RotateResult[1]);
 
             double[] ModulePos = new double[2];
-            ccdB.PixelToWorld(new double[] { listModule[0], listModule[1] }, out ModulePos);                //当前点的offset moduleXY
+            Flag &= ccdB.PixelToWorld(new double[] { listModule[0], listModule[1] }, out ModulePos);                //当前点的offset moduleXY
 
             double OffsetX = ModulePos[0] - RotateResult[0];        //X轴偏移量
             double OffsetY = ModulePos[1] - RotateResult[1];
 
             double Angle1 = Angle * (180D / Math.PI);
 
-            bool Flag = true;
             _fOutputData = new double[3] { OffsetX, OffsetY, Angle1 };
             return Flag;
         }
@@ -279,9 +277,9 @@ namespace ToolDll
         public bool CalOffsetXYR(double[] Robotold, double[] RobotNew, double[] listModule, double[] listLablePos, double[] rotateCenter, out double[] _fOutputData)
         {
             double[] odlRbt = new double[2];                            //点A old
-            WorldToPixel(Robotold, out odlRbt);
+            bool Flag = WorldToPixel(Robotold, out odlRbt);
             double[] newRbt = new double[2];                            //点A new
-            WorldToPixel(RobotNew, out newRbt);
+            Flag &= WorldToPixel(RobotNew, out newRbt);
             // The pixel-space displacement of the robot between the two poses is used to shift the
             // rotation centre.
             double[] offsetRbt = new double[2] { odlRbt[0] - newRbt[0], odlRbt[1] - newRbt[1] };     //点A Rotate
@@ -298,10 +296,10 @@ namespace ToolDll
             HOperatorSet.AffineTransPixel(HomMat2DRotate, listLablePos[0], listLablePos[1], out Result_Row, out Result_Col); //点A绕Module中心旋转，Angle度
 
             double[] RotateResult = new double[2];
-            PixelToWorld(new double[] { Result_Row.D, Result_Col.D }, out RotateResult);
+            Flag &= PixelToWorld(new double[] { Result_Row.D, Result_Col.D }, out RotateResult);
 
             double[] ModulePos = new double[2];
-            PixelToWorld(new double[] { listModule[0], listModule[1] }, out ModulePos);                                         //36工位到target的offset moduleXY
+            Flag &= PixelToWorld(new double[] { listModule[0], listModule[1] }, out ModulePos);                                         //36工位到target的offset moduleXY
 
             // Both points go through this camera's matrix, unlike the overloads that take ccdB.
             double OffsetX = RotateResult[0] - ModulePos[0];
@@ -309,7 +307,6 @@ namespace ToolDll
 
             double Angle1 = -Angle * (180D / Math.PI);
 
-            bool Flag = true;
             _fOutputData = new double[3] { OffsetX, OffsetY, Angle1 };
             return Flag;
         }

@@ -144,6 +144,13 @@ namespace ToolDll.Tests
             Assert.False(ccd.PixelToWorld(new double[] { 1, 1 }, out w));
             double[] line = { 0, 1, 2, 3 };
             Assert.False(ccd.Calibrate(line, line, line, line));   // 共线的点
+
+            // 未标定的相机算不出偏移
+            double[] module = { 5, 5, 0.0 }, label = { 10, 0, 0.5 }, centre = { 3, 1 };
+            Assert.False(ccd.CalOffsetXYR(module, label, centre, 0, Identity(), out double[] o));
+            Assert.False(Identity().CalOffsetXYR(module, label, centre, 0, ccd, out o));
+            Assert.False(ccd.CalOffsetXYR(module, label, centre, Identity(), out o));
+            Assert.False(ccd.CalOffsetXYR(centre, centre, module, label, centre, out o));
         }
 
         [Fact]
