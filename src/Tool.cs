@@ -181,10 +181,9 @@ namespace ToolDll
             // 65534, one less than the length.
             Byte[] buffer = new Byte[65535];
             int bufLen = GetPrivateProfileString((Section == "") ? sConfig : Section, Ident, "", buffer, buffer.GetUpperBound(0), FileName);
-            // The whole buffer is decoded with the default code page and then cut to the byte
-            // count the API returned. With a single-byte code page this is the character count.
-            strValue = System.Text.Encoding.GetEncoding(0).GetString(buffer);
-            strValue = strValue.Substring(0, bufLen);
+            // Only the byte count the API returned is decoded with the default code page, so a
+            // multi-byte code page keeps no trailing NUL characters.
+            strValue = System.Text.Encoding.GetEncoding(0).GetString(buffer, 0, bufLen);
             strValue = strValue.Trim();
             // An empty or whitespace-only value is reported as not found, so a key that exists but
             // holds no value returns false.
@@ -345,10 +344,9 @@ namespace ToolDll
         /// </summary>
         private static object objlook = new object();
         /// <summary>
-        /// 日志存放路径文件
+        /// 日志存放路径, WriteTxt 在其下按年月日建文件
         /// </summary>
-        private static string sLog = Directory.GetCurrentDirectory() + "\\Log\\" + DateTime.Now.Year.ToString("0000") + "\\" +
-                                    DateTime.Now.Month.ToString("00") + "\\" + DateTime.Now.Day.ToString("00") + ".txt";
+        private static string sLog = Directory.GetCurrentDirectory() + "\\Log";
         /// <summary>
         /// 写入本地log 带时间
         /// </summary>
@@ -673,6 +671,8 @@ namespace ToolDll
 
                 //实例化 IP 和端口
                 IPEndPoint _IpEndPoint = new IPEndPoint(IPAddress.Parse(sTcpSeriveIp), iTcpSerivePort);
+                //旧的Socket先关闭
+                if (TcpSocket != null) TcpSocket.Close();
                 //创建一个负责通信的Socket
                 TcpSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 //服务器通信的Socket
@@ -680,8 +680,10 @@ namespace ToolDll
             }
             catch (Exception ex)
             {
+                //连接失败的Socket关闭
+                if (TcpSocket != null) TcpSocket.Close();
             }
-            return TcpSocket.Connected;
+            return TcpSocket != null && TcpSocket.Connected;
         }
         /// <summary>
         /// TCP客户端发送数据
@@ -818,7 +820,7 @@ namespace ToolDll
                     {
                         if (RTB.TextLength > 200000)
                         {
-                            RTB.Text.Remove(100000);
+                            RTB.Text = RTB.Text.Remove(100000);
                         }
                         switch (FontColor)
                         {
@@ -913,8 +915,8 @@ namespace ToolDll
         private static Process pStart;
         /// <summary>
         /// Only paths ending in ".exe" are launched, and the check is case-sensitive. A second
-        /// launch is refused while the last started process still responds, yet the method still
-        /// returns true.
+        /// launch is refused while the last started process is still running and responds, yet the
+        /// method still returns true.
         /// </summary>
         public static bool StartProcess(string strFile)
         {
@@ -922,7 +924,7 @@ namespace ToolDll
             try
             {
                 
-                if(pStart == null ||!pStart.Responding)
+                if(pStart == null || pStart.HasExited || !pStart.Responding)
                     pStart = Process.Start(strFile);
                 else
                     MessageBox.Show("该进程已启动，请勿重新启动！");

@@ -124,6 +124,8 @@ namespace ToolDll.Tests
 
             Socket closed = null;
             Assert.False(Tool.TCP_Client_Connect(ref closed, "127.0.0.1", Help.FreePort()));
+            Socket unset = null;
+            Assert.False(Tool.TCP_Client_Connect(ref unset, "not-an-ip", 1));
         }
 
         [Fact]
@@ -134,6 +136,13 @@ namespace ToolDll.Tests
                 var rtb = new RichTextBox { Dock = DockStyle.Fill };
                 form.Controls.Add(rtb);
                 form.Show();
+                // 超过 200000 字时从线程写入: 先截到 100000 字 (放在前面: Mono 排过全是空格的行后, 大段文字排版很慢)
+                rtb.Text = string.Concat(Enumerable.Repeat(new string('x', 99) + "\n", 2001));
+                Task worker = Task.Run(() => Tool.RunMessage(rtb, "截断", "绿"));
+                Assert.True(Help.PumpUntil(() => worker.IsCompleted, 10));
+                Assert.InRange(rtb.TextLength, 100000, 100100);
+                rtb.Clear();
+
                 Tool.RunMessage(rtb, "红色消息", "红");
                 Tool.RunMessage(rtb, "", "空");
                 Assert.Matches(@"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d  红色消息\r?\n +\r?\n$", rtb.Text);
@@ -141,7 +150,7 @@ namespace ToolDll.Tests
                 Assert.Equal(Color.Red.ToArgb(), rtb.SelectionColor.ToArgb());
                 rtb.Select(rtb.TextLength, 0);   // 光标回到末尾, 像用户没有动过一样
 
-                Task worker = Task.Run(() => Tool.RunMessage(rtb, "来自线程", "蓝", true, dir));
+                worker = Task.Run(() => Tool.RunMessage(rtb, "来自线程", "蓝", true, dir));
                 Assert.True(Help.PumpUntil(() => worker.IsCompleted, 10));
                 Assert.Contains("来自线程", rtb.Text);
                 rtb.Select(rtb.Text.IndexOf("来自线程"), 4);
@@ -173,7 +182,7 @@ namespace ToolDll.Tests
         public void IniWritesAndReadsEveryTypeWithConfigAsTheDefaultSection()
         {
             string file = Path.Combine(dir, "cfg", "set.ini");
-            Assert.True(Tool.WriteIni("", "Name", "Camera A", file));
+            Assert.True(Tool.WriteIni("", "Name", "相机 A", file));
             Assert.True(Tool.WriteIni("Axis", "Count", 12, file));
             Assert.True(Tool.WriteIni("Axis", "Enable", true, file));
             Assert.True(Tool.WriteIni("Axis", "Gain", 1.25, file));
@@ -186,7 +195,7 @@ namespace ToolDll.Tests
             double d = 0;
             float f = 0;
             Assert.True(Tool.ReadIni("Config", "Name", file, ref s));
-            Assert.Equal("Camera A", s);
+            Assert.Equal("相机 A", s);
             Assert.True(Tool.ReadIni("AXIS", "Count", file, ref i));
             Assert.Equal(13, i);
             Assert.True(Tool.ReadIni("Axis", "Enable", file, ref b));
@@ -195,7 +204,7 @@ namespace ToolDll.Tests
             Assert.Equal(1.25, d);
             Assert.True(Tool.ReadIni("Axis", "Speed", file, ref f));
             Assert.Equal(2.5f, f);
-            Assert.Equal("[Config]\r\nName=Camera A\r\n[Axis]\r\nCount=13\r\nEnable=True\r\nGain=1.25\r\nSpeed=2.5\r\n", File.ReadAllText(file));
+            Assert.Equal("[Config]\r\nName=相机 A\r\n[Axis]\r\nCount=13\r\nEnable=True\r\nGain=1.25\r\nSpeed=2.5\r\n", File.ReadAllText(file));
         }
 
         [Fact]
