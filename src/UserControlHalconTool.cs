@@ -25,6 +25,10 @@ namespace ToolDll
         private HTuple m_Width, m_Height;
         private HTuple hv_Button;
         private bool MovePress;
+        /// <summary>
+        /// 相机线程替换 ho_Image_Main 与界面线程读取或显示它时共用的锁
+        /// </summary>
+        private object imageLock = new object();
 
         /// <summary>
         /// 相机对象相关
@@ -135,10 +139,11 @@ namespace ToolDll
 
         public void closeCamera()
         {
-            // The grabber is destroyed only when it was created. The handle is not reset to zero
-            // here.
+            // The grabber is destroyed only when it was created. The handle is then reset to zero,
+            // so later calls do nothing.
             if (m_Grabber != System.IntPtr.Zero)
                 MvApi.CameraGrabber_Destroy(m_Grabber);
+            m_Grabber = System.IntPtr.Zero;
             if (ObjectValided(ho_Image_Main))
                 ho_Image_Main.Dispose();
             if (ObjectValided(ho_Image_ShowObj))
@@ -224,6 +229,8 @@ namespace ToolDll
             }
 
             // 直接显示图像
+            lock (imageLock)
+            {
                 ho_Image_Main.Dispose();
                 // The frame is mirrored across rows before it is stored. Display and the gray
                 // lookup in MouseMove both use the mirrored image.
@@ -233,7 +240,7 @@ namespace ToolDll
                 // on it must reset it themselves.
                 is_oncePlay_OK = true;
                 showImage(this.ho_Image_Main);
-
+            }
         }
 
         public void IOcount(bool b, int Num)
@@ -262,9 +269,13 @@ namespace ToolDll
             HTuple pointer, type, width, height;
 
             HOperatorSet.GetImagePointer1(ho_Image, out pointer, out type, out width, out height);
-            // Each new frame resets the displayed part to the whole image. The m_Image* fields are
-            // not updated, so the next pan or zoom continues from the last stored part.
-            HOperatorSet.SetPart(windowsHtuple, 0, 0, height - 1, width - 1);
+            // Each new frame resets the displayed part, and the stored part fields, to the whole
+            // image, so the next pan or zoom continues from it.
+            m_ImageRow0 = 0;
+            m_ImageCol0 = 0;
+            m_ImageRow1 = height - 1;
+            m_ImageCol1 = width - 1;
+            HOperatorSet.SetPart(windowsHtuple, m_ImageRow0, m_ImageCol0, m_ImageRow1, m_ImageCol1);
             HOperatorSet.DispObj(ho_Image, windowsHtuple);
         }
         /// <summary>
@@ -368,7 +379,7 @@ namespace ToolDll
                 HTuple Mouse_X = new HTuple(System.Convert.ToInt32(System.Math.Round(MousePtX.D).ToString().Trim()));
                 HTuple Mouse_Y = new HTuple(System.Convert.ToInt32(System.Math.Round(MousePtY.D).ToString().Trim()));
                 // GetGrayval takes row then column, which matches Mouse_X holding the row.
-                HOperatorSet.GetGrayval(ho_Image_Main, Mouse_X, Mouse_Y, out grayval);
+                lock (imageLock) HOperatorSet.GetGrayval(ho_Image_Main, Mouse_X, Mouse_Y, out grayval);
                 ho_Obj.Dispose();
                 HOperatorSet.GenCrossContourXld(out ho_Obj, Mouse_X, Mouse_Y, 16, 0);
 
@@ -385,6 +396,7 @@ namespace ToolDll
                 // X shows the column (MousePtY) and Y shows the row (MousePtX), because of the
                 // row/column order that GetMposition returns.
                 lable.Text = "X: " + System.Math.Round(MousePtY.D).ToString() + "  Y: " + System.Math.Round(MousePtX.D).ToString() + "   灰度: " + grayval;
+                ho_Obj.Dispose();
                 // Without a held left button, hovering only updates the label and redraws the
                 // overlays.
                 if (!Downflag)
@@ -431,7 +443,7 @@ namespace ToolDll
                 HOperatorSet.ClearWindow(windowsHtuple);
                 HSystem.SetSystem("flush_graphic", "true");
                 //重新显示图片
-                HOperatorSet.DispObj(ho_Image_Main, windowsHtuple);
+                lock (imageLock) HOperatorSet.DispObj(ho_Image_Main, windowsHtuple);
 
                 if (ObjectValided(ho_Image_ShowObj))
                 {
@@ -557,7 +569,7 @@ namespace ToolDll
                     // This overwrites m_Width and m_Height with the image size. FitHalconWindow
                     // and later zoom-out limits then use the image size instead of the window
                     // size.
-                    HOperatorSet.GetImageSize(ho_Image_Main, out m_Width, out m_Height);
+                    lock (imageLock) HOperatorSet.GetImageSize(ho_Image_Main, out m_Width, out m_Height);
                     // The zoom-in step is accepted only while the image width is at most 43 times
                     // the visible width.
                     if (m_Width / (ho_k - ho_j).TupleAbs() <= 43)
@@ -575,7 +587,7 @@ namespace ToolDll
                 // The part is set after the clear, so the image and both overlays are drawn with
                 // the new zoom.
                 HOperatorSet.SetPart(windowsHtuple, m_ImageRow0, m_ImageCol0, m_ImageRow1, m_ImageCol1);
-                HOperatorSet.DispObj(ho_Image_Main, windowsHtuple);
+                lock (imageLock) HOperatorSet.DispObj(ho_Image_Main, windowsHtuple);
                 if (ObjectValided(ho_Image_ShowObj))
                 {
                     HOperatorSet.DispObj(ho_Image_ShowObj, windowsHtuple);
@@ -618,7 +630,7 @@ namespace ToolDll
                 HSystem.SetSystem("flush_graphic", "false");
                 HOperatorSet.ClearWindow(windowsHtuple);
                 HSystem.SetSystem("flush_graphic", "true");
-                HOperatorSet.DispObj(ho_Image_Main, windowsHtuple);
+                lock (imageLock) HOperatorSet.DispObj(ho_Image_Main, windowsHtuple);
             }
             catch (Exception ex)
             {
@@ -638,7 +650,7 @@ namespace ToolDll
             }
             // Takes the size from the current image and resets the stored part to cover all of it.
             // The window is not redrawn here.
-            HOperatorSet.GetImageSize(ho_Image_Main, out m_Width, out m_Height);
+            lock (imageLock) HOperatorSet.GetImageSize(ho_Image_Main, out m_Width, out m_Height);
             m_ImageCol0 = 0;
             m_ImageCol1 = m_Width - 1;
             m_ImageRow0 = 0;
