@@ -15,6 +15,8 @@ namespace ToolDll
         /// </summary>
         public bool ModbusConnect(string IP, int iNumber = 502)
         {
+            //重连前关闭旧的连接
+            if (busTcpClient != null) busTcpClient.ConnectClose();
             busTcpClient = new ModbusTcpNet(IP, iNumber);
             busTcpClient.ConnectServer();
 
@@ -31,24 +33,28 @@ namespace ToolDll
         /// </summary>
         public bool ModbusClose()
         {
-            try
+            //与读写共用一把锁, 读写中途不会被清掉连接
+            lock (obj)
             {
-                busTcpClient.ConnectClose();
-                // Clearing the client and the flag together makes later reads and writes fail with
-                // the not-connected message until ModbusConnect is called again.
-                busTcpClient = null;
-                isConnectPLC = false;
-                return true;
+                try
+                {
+                    busTcpClient.ConnectClose();
+                    // Clearing the client and the flag together makes later reads and writes fail with
+                    // the not-connected message until ModbusConnect is called again.
+                    busTcpClient = null;
+                    isConnectPLC = false;
+                    return true;
 
-            }
-            catch (Exception ex)
-            {
-                return false;
+                }
+                catch (Exception ex)
+                {
+                    return false;
+                }
             }
         }
         /// <summary>
-        /// Shared lock for the register and string methods, so calls from several threads do not
-        /// interleave requests on the one busTcpClient.
+        /// Shared lock for the register and string methods and ModbusClose, so calls from several
+        /// threads do not interleave requests on the one busTcpClient.
         /// </summary>
         private object obj = new object();
 
