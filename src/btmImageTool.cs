@@ -164,29 +164,28 @@ namespace ToolDll
         //bitmap转HImage
         public static HImage BitmapToHImage_24(Bitmap bImage)
         {
-            Bitmap Iamge_24;
+            Bitmap bitmap24;
             System.Drawing.Imaging.BitmapData bitmapData = null;
             Rectangle rect;
-            IntPtr intPtr1, intPtr2;
+            IntPtr intPtr1;
             HImage hImage = new HImage();
             rect = new Rectangle(0, 0, bImage.Width, bImage.Height);
             // Redrawing the input onto a Format24bppRgb canvas makes the locked data always BGR
             // with 3 bytes per pixel, whatever the source format is.
-            Iamge_24 = new Bitmap(bImage.Width, bImage.Height, System.Drawing.Imaging.PixelFormat.Format24bppRgb);             //24位图像
-            using (System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(Iamge_24))
+            bitmap24 = new Bitmap(bImage.Width, bImage.Height, System.Drawing.Imaging.PixelFormat.Format24bppRgb);             //24位图像
+            using (System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(bitmap24))
             {
                 graphics.DrawImage(bImage, rect);
                 graphics.Dispose();
             }
-            bitmapData = Iamge_24.LockBits(rect,   //24位图像转hobject
+            bitmapData = bitmap24.LockBits(rect,   //24位图像转hobject
             System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
             intPtr1 = bitmapData.Scan0;
-            intPtr2 = intPtr1;
             // GenImageInterleaved builds the image from the locked data, so this call must stay
             // before UnlockBits.
-            hImage.GenImageInterleaved(intPtr2, "bgr", bImage.Width, bImage.Height, -1, "byte", 0, 0, 0, 0, -1, 0);
-            Iamge_24.UnlockBits(bitmapData);
-            Iamge_24.Dispose();
+            hImage.GenImageInterleaved(intPtr1, "bgr", bImage.Width, bImage.Height, -1, "byte", 0, 0, 0, 0, -1, 0);
+            bitmap24.UnlockBits(bitmapData);
+            bitmap24.Dispose();
             return hImage;
         }
 
@@ -220,29 +219,27 @@ namespace ToolDll
         //Hobject 转 bitmap
         public unsafe Bitmap HObjectToBitmap(HImage image, bool isflag)
         {
-            HImage image1 = new HImage();
+            HImage grayImage;
             if (isflag == true)
             {
                 // When isflag is true the image is used as a single-channel byte image. Otherwise
                 // it is first reduced from RGB to grey.
-                image1 = image;    //8位图转换可用
+                grayImage = image;    //8位图转换可用
             }
             else
             {
-                image1 = image.Rgb1ToGray();
+                grayImage = image.Rgb1ToGray();
             }
 
-            string aa = "";
-            int b = 0, c = 0;
-            IntPtr intPtr = image1.GetImagePointer1(out aa, out b, out c);
+            string type = "";
+            int width = 0, height = 0;
+            IntPtr intPtr = grayImage.GetImagePointer1(out type, out width, out height);
             System.Drawing.Imaging.ColorPalette palette = null;
-            Bitmap bitmap3 = null;
 
-            Bitmap bitmap = new Bitmap(b, c, System.Drawing.Imaging.PixelFormat.Format8bppIndexed);
+            Bitmap bitmap = new Bitmap(width, height, System.Drawing.Imaging.PixelFormat.Format8bppIndexed);
             Rectangle rect = new Rectangle(0, 0, bitmap.Width, bitmap.Height);
             System.Drawing.Imaging.BitmapData bmpData = bitmap.LockBits(rect, System.Drawing.Imaging.ImageLockMode.WriteOnly,
                 bitmap.PixelFormat);
-            int PixelSize = Image.GetPixelFormatSize(bmpData.PixelFormat) / 8;
 
             // The byte count is width * height, so any stride padding on the HALCON side is not
             // taken into account.
@@ -253,14 +250,13 @@ namespace ToolDll
             for (int i = 0; i < bitmap.Height; i++)
                 Marshal.Copy(aoOutputImage, i * bitmap.Width, bmpData.Scan0 + i * bmpData.Stride, bitmap.Width);
             bitmap.UnlockBits(bmpData);
-            bitmap3 = bitmap;
-            palette = bitmap3.Palette;
+            palette = bitmap.Palette;
             for (Int32 i = 0; i <= 255; i++)
             {
                 palette.Entries[i] = Color.FromArgb(255, i, i, i);
             }
-            bitmap3.Palette = palette;
-            return bitmap3;
+            bitmap.Palette = palette;
+            return bitmap;
 
         }
 
