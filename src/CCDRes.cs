@@ -86,8 +86,8 @@ namespace ToolDll
         {
             HTuple hv_X1 = null;
             HTuple hv_Y1 = null;
-            HTuple hv_MFA = new HTuple();
-            HTuple hv_MFB = new HTuple();
+            HTuple hv_PixelX = new HTuple();
+            HTuple hv_PixelY = new HTuple();
             hv_X1 = new HTuple();
             hv_Y1 = new HTuple();
             try
@@ -96,11 +96,11 @@ namespace ToolDll
                 // pairs to compute the affine matrix, and a failure ends up in the catch.
                 for (int i = 0; i < hv_Px.Length; i++)//点数范围确定输出数据
                 {
-                    hv_MFA[i] = hv_Px[i];
+                    hv_PixelX[i] = hv_Px[i];
                 }
                 for (int i = 0; i < hv_Py.Length; i++)//点数范围确定输出数据
                 {
-                    hv_MFB[i] = hv_Py[i];
+                    hv_PixelY[i] = hv_Py[i];
                 }
                 for (int i = 0; i < hv_WorldX.Length; i++)//点数范围确定输出数据
                 {
@@ -112,13 +112,12 @@ namespace ToolDll
                 }
                 // HomMat2D maps (Px, Py) to robot (X, Y), and PixelToWorld/WorldToPixel apply it
                 // in that order.
-                HOperatorSet.VectorToHomMat2d(hv_MFA, hv_MFB, hv_X1, hv_Y1, out HomMat2D);
+                HOperatorSet.VectorToHomMat2d(hv_PixelX, hv_PixelY, hv_X1, hv_Y1, out HomMat2D);
                 isCalibrate = true;
                 return true;
             }
             catch (Exception ex)
             {
-                string erro = ex.ToString();
                 isCalibrate = false;
                 return false;
             }
@@ -136,11 +135,11 @@ namespace ToolDll
             // and the result is false.
             if ((HomMat2D != null) && (isCalibrate == true))
             {
-                HTuple Cheak_X = new HTuple();//存储坐标X
-                HTuple Cheak_Y = new HTuple();//存储坐标Y
-                HOperatorSet.AffineTransPixel(HomMat2D, (HTuple)_PixelPt[0], (HTuple)_PixelPt[1],out Cheak_X, out Cheak_Y);//标定转换
-                _WorldPt[0] = Cheak_X;       //转换成翻转出来的坐标
-                _WorldPt[1] = Cheak_Y;       //转换成翻转出来的坐标
+                HTuple World_X = new HTuple();//存储坐标X
+                HTuple World_Y = new HTuple();//存储坐标Y
+                HOperatorSet.AffineTransPixel(HomMat2D, _PixelPt[0], _PixelPt[1],out World_X, out World_Y);//标定转换
+                _WorldPt[0] = World_X;       //转换成翻转出来的坐标
+                _WorldPt[1] = World_Y;       //转换成翻转出来的坐标
                 return true;
             }
             else
@@ -166,7 +165,7 @@ namespace ToolDll
 
                 // This result is overwritten by the inverse transform two lines below. Only the
                 // inverse mapping of _WorldPt determines the output.
-                HOperatorSet.AffineTransPixel(HomMat2D, (HTuple)_PixelPt[0], (HTuple)_PixelPt[1], out _Value, out _ValueRe);
+                HOperatorSet.AffineTransPixel(HomMat2D, _PixelPt[0], _PixelPt[1], out _Value, out _ValueRe);
                 HTuple HomMat2DInvert;
                 HOperatorSet.HomMat2dInvert(HomMat2D, out HomMat2DInvert);
                 HOperatorSet.AffineTransPoint2d(HomMat2DInvert, _WorldPt[0], _WorldPt[1], out _Value, out _ValueRe);
@@ -185,7 +184,7 @@ namespace ToolDll
         {
             // XuanZhuanBuChang is given in degrees and added to the module angle in radians. For
             // example, 1 degree becomes 0.01745 rad. The caller's array is left unchanged.
-            double moduleAngle = listModule[2] + XuanZhuanBuChang * 1D / 180 * Math.PI;
+            double moduleAngle = listModule[2] + XuanZhuanBuChang / 180 * Math.PI;
             double Angle = listLablePos[2] - moduleAngle;
 
             HTuple HomMat2DRotate;
@@ -260,8 +259,7 @@ namespace ToolDll
             try
             {
                 double Arotated_HuDu = 0.0;
-                // Math.Acos(-1) equals π, so this converts degrees to radians.
-                Arotated_HuDu = ARotate * Math.Acos(-1.00) / 180;
+                Arotated_HuDu = ARotate * Math.PI / 180;
 
                 XAfter = (XBefore - XRotation) * Math.Cos(Arotated_HuDu) - (YBefore - YRotation) * Math.Sin(Arotated_HuDu) + XRotation;
                 YAfter = (YBefore - YRotation) * Math.Cos(Arotated_HuDu) + (XBefore - XRotation) * Math.Sin(Arotated_HuDu) + YRotation;
@@ -276,13 +274,13 @@ namespace ToolDll
 
         public bool CalOffsetXYR(double[] Robotold, double[] RobotNew, double[] listModule, double[] listLablePos, double[] rotateCenter, out double[] _fOutputData)
         {
-            double[] odlRbt = new double[2];                            //点A old
-            bool Flag = WorldToPixel(Robotold, out odlRbt);
+            double[] oldRbt = new double[2];                            //点A old
+            bool Flag = WorldToPixel(Robotold, out oldRbt);
             double[] newRbt = new double[2];                            //点A new
             Flag &= WorldToPixel(RobotNew, out newRbt);
             // The pixel-space displacement of the robot between the two poses is used to shift the
             // rotation centre.
-            double[] offsetRbt = new double[2] { odlRbt[0] - newRbt[0], odlRbt[1] - newRbt[1] };     //点A Rotate
+            double[] offsetRbt = new double[2] { oldRbt[0] - newRbt[0], oldRbt[1] - newRbt[1] };     //点A Rotate
             double[] rotateCenterNew = new double[2] { rotateCenter[0] + offsetRbt[0], rotateCenter[1] + offsetRbt[1] };
             // The sign is opposite to the other overloads: module minus label. The offsets below
             // are also taken as rotated minus module.
