@@ -34,7 +34,7 @@ namespace ToolDll
         public bool ModbusClose()
         {
             //与读写共用一把锁, 读写中途不会被清掉连接
-            lock (obj)
+            lock (lockObj)
             {
                 try
                 {
@@ -56,7 +56,7 @@ namespace ToolDll
         /// Shared lock for the register and string methods and ModbusClose, so calls from several
         /// threads do not interleave requests on the one busTcpClient.
         /// </summary>
-        private object obj = new object();
+        private object lockObj = new object();
 
         /// <summary>
         /// 从PLC读取绝对地址数据、
@@ -69,7 +69,7 @@ namespace ToolDll
         {
             // On a failed read, D still receives read.Content, which for a failed Int16 result is
             // the type default of 0; callers should check the return value first.
-            lock (obj)
+            lock (lockObj)
             {
                 if (!isConnectPLC)
                 {
@@ -96,7 +96,7 @@ namespace ToolDll
         /// <returns>返回操作结果</returns>
         public bool ModbusWrite(int nStartAddr, int pValue, ref OperateResult result)
         {
-            lock (obj)
+            lock (lockObj)
             {
                 if (!isConnectPLC)
                 {
@@ -199,7 +199,7 @@ namespace ToolDll
         /// </summary>
         public bool ModbusWrite(int nStartAddr, string strCode, ref OperateResult result, bool IsByteOrString = false)
         {
-            lock (obj)
+            lock (lockObj)
             {
                 if (!isConnectPLC)
                 {
@@ -226,7 +226,7 @@ namespace ToolDll
         /// </summary>
         public bool ModbusRead(int address, int size, ref string sInfo, ref OperateResult result, bool IsByteOrString = false)
         {
-            lock (obj)
+            lock (lockObj)
             {
                 if (!isConnectPLC)
                 {
