@@ -342,7 +342,7 @@ namespace ToolDll
         /// Serialises log writes from all threads so lines from different callers do not interleave
         /// in the same file.
         /// </summary>
-        private static object objlook = new object();
+        private static object logLock = new object();
         /// <summary>
         /// 日志存放路径, WriteTxt 在其下按年月日建文件
         /// </summary>
@@ -383,7 +383,7 @@ namespace ToolDll
         public static void writeLog(string TxtContent, string TxtPath)
         {
             // CR and LF are removed so that each call yields exactly one log line.
-            lock (objlook)
+            lock (logLock)
             {
                 TxtContent = TxtContent.Replace("\r", "");
                 TxtContent = TxtContent.Replace("\n", "");
@@ -589,7 +589,6 @@ namespace ToolDll
                 while (true)
                 {
                     TimeSpan dtimespan = (DateTime.Now - dtime);
-                    double d = dtimespan.TotalMilliseconds;
                     if (dtimespan.TotalMilliseconds > itimes * 1000)
                     {
                         string MyHexStr = "16550d";
@@ -732,14 +731,14 @@ namespace ToolDll
                     {
                         return false;
                     }
-                    int i1 = 0;
+                    int iRecvLen = 0;
                     byte[] buffer = new byte[1024 * 1024 * 2];
-                    i1 = TcpSocket.Receive(buffer);
+                    iRecvLen = TcpSocket.Receive(buffer);
                     // A zero-byte read means the peer closed. The loop then retries without the
                     // sleep until the timeout passes.
-                    if (i1 == 0)
+                    if (iRecvLen == 0)
                         continue;
-                    strResult = strResult + Encoding.UTF8.GetString(buffer, 0, i1);
+                    strResult = strResult + Encoding.UTF8.GetString(buffer, 0, iRecvLen);
                     if (strResult.Contains("\r\n"))
                     {
                         strResult = strResult.Replace("\r\n", "");
@@ -792,8 +791,7 @@ namespace ToolDll
                 XmlSerializer xs = new XmlSerializer(typeof(T));
                 using (TextReader tr = new StreamReader(XmlURL))
                 {
-                    object o = xs.Deserialize(tr);
-                    Obj = (T)o;
+                    Obj = (T)xs.Deserialize(tr);
                 }
             }
 
