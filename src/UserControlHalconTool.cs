@@ -338,7 +338,6 @@ namespace ToolDll
                 }
                 catch (Exception ex)
                 {
-                    string s = ex.ToString();
                     // On failure the stored press point becomes -1, and a following drag measures
                     // from that point.
                     ImagePtX = -1;
@@ -375,13 +374,13 @@ namespace ToolDll
                 HTuple grayval = null;
                 HObject ho_Obj;
                 HOperatorSet.GenEmptyObj(out ho_Obj);
-                HOperatorSet.GetMposition(this.hWindow.HalconWindow, out MousePtX, out MousePtY, out hv_Button);
+                HOperatorSet.GetMposition(this.hWindow.HalconWindow, out MousePtY, out MousePtX, out hv_Button);
                 HTuple Mouse_X = new HTuple(System.Convert.ToInt32(System.Math.Round(MousePtX.D).ToString().Trim()));
                 HTuple Mouse_Y = new HTuple(System.Convert.ToInt32(System.Math.Round(MousePtY.D).ToString().Trim()));
-                // GetGrayval takes row then column, which matches Mouse_X holding the row.
-                lock (imageLock) HOperatorSet.GetGrayval(ho_Image_Main, Mouse_X, Mouse_Y, out grayval);
+                // GetGrayval takes row then column.
+                lock (imageLock) HOperatorSet.GetGrayval(ho_Image_Main, Mouse_Y, Mouse_X, out grayval);
                 ho_Obj.Dispose();
-                HOperatorSet.GenCrossContourXld(out ho_Obj, Mouse_X, Mouse_Y, 16, 0);
+                HOperatorSet.GenCrossContourXld(out ho_Obj, Mouse_Y, Mouse_X, 16, 0);
 
                 if (ObjectValided(ho_Image_ShowObj))
                 {
@@ -393,9 +392,8 @@ namespace ToolDll
                     HOperatorSet.DispObj(ModelRegion, windowsHtuple);
                 }
 
-                // X shows the column (MousePtY) and Y shows the row (MousePtX), because of the
-                // row/column order that GetMposition returns.
-                lable.Text = "X: " + System.Math.Round(MousePtY.D).ToString() + "  Y: " + System.Math.Round(MousePtX.D).ToString() + "   灰度: " + grayval;
+                // X shows the column and Y shows the row.
+                lable.Text = "X: " + System.Math.Round(MousePtX.D).ToString() + "  Y: " + System.Math.Round(MousePtY.D).ToString() + "   灰度: " + grayval;
                 ho_Obj.Dispose();
                 // Without a held left button, hovering only updates the label and redraws the
                 // overlays.
@@ -427,14 +425,14 @@ namespace ToolDll
                 }
 
                 //移动图片,将当前鼠标位置和上一次的位置之差和图片显示位置求和，实现移动
-                HOperatorSet.GetMposition(windowsHtuple, out MousePtX, out MousePtY, out hv_Button);
-                // GetMposition returns row then column. Here MousePtX holds the row and MousePtY
-                // the column, and ImagePtY and ImagePtX hold the row and column from MouseDown.
+                HOperatorSet.GetMposition(windowsHtuple, out MousePtY, out MousePtX, out hv_Button);
+                // GetMposition returns row then column. MousePtY and ImagePtY hold the row and
+                // MousePtX and ImagePtX the column, the latter two from MouseDown.
                 // The part moves opposite to the drag, so the image follows the cursor.
-                m_ImageRow0 = m_ImageRow0 - (MousePtX - ImagePtY);
-                m_ImageCol0 = m_ImageCol0 - (MousePtY - ImagePtX);
-                m_ImageRow1 = m_ImageRow1 - (MousePtX - ImagePtY);
-                m_ImageCol1 = m_ImageCol1 - (MousePtY - ImagePtX);
+                m_ImageRow0 = m_ImageRow0 - (MousePtY - ImagePtY);
+                m_ImageCol0 = m_ImageCol0 - (MousePtX - ImagePtX);
+                m_ImageRow1 = m_ImageRow1 - (MousePtY - ImagePtY);
+                m_ImageCol1 = m_ImageCol1 - (MousePtX - ImagePtX);
 
                 HOperatorSet.SetPart(windowsHtuple, m_ImageRow0, m_ImageCol0, m_ImageRow1, m_ImageCol1);
                 //使刷新图像时不产生闪烁
@@ -513,14 +511,13 @@ namespace ToolDll
                 {
                     return;
                 }
-                HTuple hv_Button, ho_i, ho_j, ho_k, ho_m;
-                HTuple Wheel_Down = new HTuple(0.2);
-                HTuple Wheel_Up = new HTuple(43);
+                HTuple hv_Button, hv_Row0, hv_Col0, hv_Col1, hv_Row1;
+                HTuple ZoomStep = new HTuple(0.2);
+                HTuple ZoomInMax = new HTuple(43);
                 HTuple MousePtX, MousePtY; //获得当前鼠标位置
                 try
                 {
-                    // Row goes into MousePtY and column into MousePtX. This is the reverse of
-                    // MouseMove's names but matches ImagePtY as the row.
+                    // Row goes into MousePtY and column into MousePtX, as in MouseDown and MouseMove.
                     HOperatorSet.GetMposition(windowsHtuple, out MousePtY, out MousePtX, out hv_Button);
                 }
                 catch (Exception ex)
@@ -537,21 +534,21 @@ namespace ToolDll
                     ImagePtX = MousePtX;
                     ImagePtY = MousePtY;
                     // Zoom out widens each edge by 0.2 of its distance from the cursor. Example:
-                    // columns 0..999 with the cursor at 500 give j = -100 and k = 1098.8, about
+                    // columns 0..999 with the cursor at 500 give Col0 = -100 and Col1 = 1098.8, about
                     // 1.2 times wider.
-                    ho_i = m_ImageRow0 - Wheel_Down * (ImagePtY - m_ImageRow0);
-                    ho_m = m_ImageRow1 + Wheel_Down * (m_ImageRow1 - ImagePtY);
-                    ho_j = m_ImageCol0 - Wheel_Down * (ImagePtX - m_ImageCol0);
-                    ho_k = m_ImageCol1 + Wheel_Down * (m_ImageCol1 - ImagePtX);
+                    hv_Row0 = m_ImageRow0 - ZoomStep * (ImagePtY - m_ImageRow0);
+                    hv_Row1 = m_ImageRow1 + ZoomStep * (m_ImageRow1 - ImagePtY);
+                    hv_Col0 = m_ImageCol0 - ZoomStep * (ImagePtX - m_ImageCol0);
+                    hv_Col1 = m_ImageCol1 + ZoomStep * (m_ImageCol1 - ImagePtX);
                     // The zoom-out step is accepted only while the visible width is at most twice
                     // m_Width. m_Width is the last stored value: the window width from init, or
                     // the image width after a zoom-in or GetImageSize.
-                    if ((ho_k - ho_j).TupleAbs() / m_Width <= 2)
+                    if ((hv_Col1 - hv_Col0).TupleAbs() / m_Width <= 2)
                     {
-                        m_ImageRow0 = ho_i;
-                        m_ImageCol0 = ho_j;
-                        m_ImageRow1 = ho_m;
-                        m_ImageCol1 = ho_k;
+                        m_ImageRow0 = hv_Row0;
+                        m_ImageCol0 = hv_Col0;
+                        m_ImageRow1 = hv_Row1;
+                        m_ImageCol1 = hv_Col1;
                     }
                 }
                 //鼠标向上，图像放大
@@ -560,11 +557,11 @@ namespace ToolDll
                     ImagePtX = MousePtX;
                     ImagePtY = MousePtY;
                     // Zoom in moves each edge 0.2 of the way toward the cursor. Example: columns
-                    // 0..999 with the cursor at 500 give j = 100 and k = 899.2.
-                    ho_i = m_ImageRow0 + Wheel_Down * (ImagePtY - m_ImageRow0);
-                    ho_m = m_ImageRow1 - Wheel_Down * (m_ImageRow1 - ImagePtY);
-                    ho_j = m_ImageCol0 + Wheel_Down * (ImagePtX - m_ImageCol0);
-                    ho_k = m_ImageCol1 - Wheel_Down * (m_ImageCol1 - ImagePtX);
+                    // 0..999 with the cursor at 500 give Col0 = 100 and Col1 = 899.2.
+                    hv_Row0 = m_ImageRow0 + ZoomStep * (ImagePtY - m_ImageRow0);
+                    hv_Row1 = m_ImageRow1 - ZoomStep * (m_ImageRow1 - ImagePtY);
+                    hv_Col0 = m_ImageCol0 + ZoomStep * (ImagePtX - m_ImageCol0);
+                    hv_Col1 = m_ImageCol1 - ZoomStep * (m_ImageCol1 - ImagePtX);
 
                     // This overwrites m_Width and m_Height with the image size. FitHalconWindow
                     // and later zoom-out limits then use the image size instead of the window
@@ -572,12 +569,12 @@ namespace ToolDll
                     lock (imageLock) HOperatorSet.GetImageSize(ho_Image_Main, out m_Width, out m_Height);
                     // The zoom-in step is accepted only while the image width is at most 43 times
                     // the visible width.
-                    if (m_Width / (ho_k - ho_j).TupleAbs() <= 43)
+                    if (m_Width / (hv_Col1 - hv_Col0).TupleAbs() <= ZoomInMax)
                     {
-                        m_ImageRow0 = ho_i;
-                        m_ImageCol0 = ho_j;
-                        m_ImageRow1 = ho_m;
-                        m_ImageCol1 = ho_k;
+                        m_ImageRow0 = hv_Row0;
+                        m_ImageCol0 = hv_Col0;
+                        m_ImageRow1 = hv_Row1;
+                        m_ImageCol1 = hv_Col1;
                     }
                 }
                 //显示图片
